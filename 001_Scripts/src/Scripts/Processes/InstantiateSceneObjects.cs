@@ -16,8 +16,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RuntimeScripting;
 using Scripts.Serialization.JsonConverters;
-using WorldBuilder.Nodes.SerializableNodes.Events;
-using WorldBuilder.Scenarios;
 
 namespace Scripts.Processes
 {

@@ -15,7 +15,6 @@ using WorldBuilder.Plugins;
 using WorldBuilder.Plugins.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using UnityEngine.Rendering;
 using WorldBuilder.Nodes;
 
 namespace Scripts.Processes

@@ -32,9 +32,9 @@ namespace Scripts.Processes
 
         protected override IEnumerator ProcessFunc()
         {
-            // Read from AssetExportList, and instantiate any runtime components (custom scripts)
-            string json = File.ReadAllText(m_AssetExportListPath);
-            AssetExportList assetExportList = JsonConvert.DeserializeObject<AssetExportList>(json, JsonSerializationHelper.CreateJsonSerializerSettingsWithDataComponents(m_ReferenceProvider));
+            // Read from AssetExportList, the export-list step's result when one is given, and instantiate any runtime components (custom scripts)
+            AssetExportList assetExportList = m_LoadAssetExportListProcess?.AssetExportList ??
+                JsonConvert.DeserializeObject<AssetExportList>(File.ReadAllText(m_AssetExportListPath), JsonSerializationHelper.CreateJsonSerializerSettingsWithDataComponents(m_ReferenceProvider));
 
             foreach (var assetExport in assetExportList.Assets)
             {
@@ -43,7 +43,19 @@ namespace Scripts.Processes
                 {
                     Dictionary<string, MemoryStream> fileMemoryStreams = new Dictionary<string, MemoryStream>();
 
-                    using (ZipArchive archive = ZipFile.OpenRead(m_AssetArchivePath))
+                    // Without an archive the .cs files come from the asset's folder in the AssetDatabase
+                    if (string.IsNullOrEmpty(m_AssetArchivePath))
+                    {
+                        Asset asset = AssetDatabase.Instance.Search(Guid.Parse(assetExport.Guid));
+                        foreach (var file in GetFilesAsMemoryStreams(asset.FolderPath))
+                        {
+                            if (file.Key.EndsWith(".cs"))
+                            {
+                                fileMemoryStreams.Add(file.Key, file.Value);
+                            }
+                        }
+                    }
+                    else using (ZipArchive archive = ZipFile.OpenRead(m_AssetArchivePath))
                     {
                         ZipArchiveEntry entry = archive.GetEntry(assetExport.AssetFilename);
                         if (entry != null)

@@ -5,7 +5,6 @@ using Daltavio.Processes;
 using Scripts.Serialization;
 using UnityEngine;
 using WorldBuilder.Core;
-using WorldBuilder.Scenarios;
 using WorldBuilder.Plugins;
 using Newtonsoft.Json;
 

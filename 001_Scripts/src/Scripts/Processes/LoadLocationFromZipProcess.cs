@@ -1,7 +1,6 @@
 using System.Collections;
 using System.IO;
 using Daltavio.Processes;
-using Scripts.Interfaces.References;
 using UnityEngine;
 using WorldBuilder.Core;
 using WorldBuilder.Plugins;

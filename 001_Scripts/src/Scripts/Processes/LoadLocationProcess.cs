@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Daltavio.Processes;
-using Scripts.Interfaces.References;
 using WorldBuilder.Core;
 using WorldBuilder.Plugins;
 
@@ -107,7 +106,7 @@ namespace Scripts.Processes
             }
             else
             {
-                //custom scripts from world root
+                //custom scripts from the asset folders of the export list's CustomCode assets
                 loadCustomScriptsProcess = new LoadCustomScriptsProcess(loadAssetExportListProcess, m_ReferenceProvider, "", "");
                 Add(loadCustomScriptsProcess, dependentProcess);
                 dependentProcess = loadCustomScriptsProcess;

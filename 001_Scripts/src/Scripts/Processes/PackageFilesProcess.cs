@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using Daltavio.Processes;
 using UnityEngine;
-using WorldBuilder.Plugins.Utilities;
 
 namespace Scripts.Processes
 {

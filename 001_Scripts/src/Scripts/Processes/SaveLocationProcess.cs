@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Daltavio.Processes;
-using Scripts.Interfaces.References;
 using WorldBuilder.Core;
 using WorldBuilder.Core.Processes;
 using WorldBuilder.Plugins;

@@ -3,7 +3,6 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using WorldBuilder.Nodes;
-using WorldBuilder.Types;
 
 namespace WorldBuilder.Core
 {

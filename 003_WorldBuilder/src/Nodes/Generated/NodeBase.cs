@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using Worldbuilder.Nodes.FileIO;
-using NodeFactory;
+using static WorldBuilder.Nodes.NodeFactory;
 using WorldBuilder.Nodes.IO;
 using dotnow;
 using dotnow.Interop;

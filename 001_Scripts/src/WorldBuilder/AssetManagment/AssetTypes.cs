@@ -1,0 +1,9 @@
+namespace WorldBuilder.AssetManagment
+{
+    public enum AssetTypes
+    {
+        GameObject,
+        CustomCode,
+        Material
+    }
+}

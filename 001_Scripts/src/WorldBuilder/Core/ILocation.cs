@@ -1,0 +1,9 @@
+namespace WorldBuilder.Core
+{
+    /// <summary>
+    /// A location as LocationManager announces it when it becomes current.
+    /// </summary>
+    public interface ILocation
+    {
+    }
+}
