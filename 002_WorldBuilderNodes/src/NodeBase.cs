@@ -177,7 +177,7 @@ namespace WorldBuilder.Nodes
                 return;
             }
 
-            
+            m_NodeTree.FindNode(nextInput.OwnerGuid)?.Run();
         }
 
         public void SetIsCustomNode(bool isCustomNode)

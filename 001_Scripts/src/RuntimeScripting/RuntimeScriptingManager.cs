@@ -53,7 +53,7 @@ namespace RuntimeScripting
                 return true;
             }
 
-            var syntaxTrees = sourceFiles.Select(file => CSharpSyntaxTree.ParseText(new StreamReader(file.Value).ReadToEnd(), path: file.Key));
+            var syntaxTrees = sourceFiles.Select(file => CSharpSyntaxTree.ParseText(new StreamReader(file.Value).ReadToEnd(), path: file.Key)).ToList();
             var compilation = CSharpCompilation.Create("Scripts_" + assetGuid, syntaxTrees, GetReferences(), new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
             using var image = new MemoryStream();
             var result = compilation.Emit(image);
