@@ -91,23 +91,11 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Clones a game object with its children and components; a component clones its game
-        /// object and returns the matching component of the copy.
+        /// Clones a game object with its children and components.
         /// </summary>
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (original is GameObject gameObject)
-            {
-                return gameObject.Clone(null, original.name + "(Clone)") as T;
-            }
-
-            if (original is Component component)
-            {
-                int index = component.gameObject.Components.IndexOf(component);
-                return component.gameObject.Clone(null, component.gameObject.name + "(Clone)").Components[index] as T;
-            }
-
-            throw new ArgumentException("Only game objects and components can be instantiated here.");
+            return (original as GameObject ?? throw new ArgumentException("Only game objects can be instantiated here.")).Clone(null, original.name + "(Clone)") as T;
         }
     }
 
@@ -572,8 +560,6 @@ namespace UnityEngine
 
         public bool isDone { get; private set; }
 
-        public float progress => isDone ? 1f : 0f;
-
         public bool allowSceneActivation { get; set; } = true;
 
         internal void Complete()
@@ -595,11 +581,8 @@ namespace UnityEngine
         private static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         private static readonly List<AsyncOperation> s_Operations = new List<AsyncOperation>();
 
-        public static int frameCount { get; private set; }
-
         public static void RunFrame()
         {
-            frameCount++;
             AsyncOperation[] operations = s_Operations.ToArray();
             s_Operations.Clear();
             foreach (AsyncOperation operation in operations)
@@ -806,23 +789,8 @@ namespace UnityEngine.SceneManagement
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
-            return EngineHost.Schedule(() =>
-            {
-                if (mode == LoadSceneMode.Single)
-                {
-                    foreach (SceneData scene in s_Scenes.ToArray())
-                    {
-                        Unload(scene);
-                    }
-                }
-
-                var loaded = new SceneData { Name = sceneName };
-                s_Scenes.Add(loaded);
-                if (mode == LoadSceneMode.Single)
-                {
-                    s_Active = loaded;
-                }
-            });
+            // Scenes load additively here; LoadSceneMode.Single is not used by the program.
+            return EngineHost.Schedule(() => s_Scenes.Add(new SceneData { Name = sceneName }));
         }
 
         public static AsyncOperation UnloadSceneAsync(Scene scene) => EngineHost.Schedule(() => Unload(scene.Data));
