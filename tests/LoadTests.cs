@@ -58,17 +58,7 @@ namespace WorldBuilder.Tests
             Run(new SaveLocationProcess(new SaveProcessHooks(), location, m_Export, m_Provider, withAssets));
         }
 
-        private LoadLocationProcess LoadExport(bool withAssets, LoadProcessHooks hooks = null)
-        {
-            string File(string name) => Path.Combine(m_Export, name);
-            var load = new LoadLocationProcess(m_Provider, hooks ?? new LoadProcessHooks(), File("LocationData.json"), File("Location.json"),
-                File("AssetExportList.json"), File("AssetArchive.zip"), File("Forest.wbl"), withAssets);
-            Run(load);
-            Assert.False(load.HasFailed);
-            return load;
-        }
-
-        private static GameObject Loaded(string identifier) => ObjectManager.Instance.Objects.Single(o => o.Identifier == identifier).gameObject;
+        private void LoadExport(bool withAssets, LoadProcessHooks hooks = null) => LoadExport(m_Provider, m_Export, "Forest.wbl", withAssets, hooks);
 
         private static IEnumerable<string> ChildNames(GameObject gameObject) =>
             Enumerable.Range(0, gameObject.transform.childCount).Select(i => gameObject.transform.GetChild(i).gameObject.name);

@@ -97,22 +97,13 @@ public class Blinker : NodeBase
             Run(new SaveLocationProcess(new SaveProcessHooks(), location, m_Export, m_Provider, withAssets));
         }
 
-        private void LoadExport(bool withAssets)
-        {
-            string File(string name) => Path.Combine(m_Export, name);
-            var load = new LoadLocationProcess(m_Provider, new LoadProcessHooks(), File("LocationData.json"), File("Location.json"),
-                File("AssetExportList.json"), File("AssetArchive.zip"), File("Track.wbl"), withAssets);
-            Run(load);
-            Assert.False(load.HasFailed);
-        }
+        private void LoadExport(bool withAssets) => LoadExport(m_Provider, m_Export, "Track.wbl", withAssets);
 
         private static void SetField(DataComponentBase_ProxyBinding proxy, string name, object value) =>
             proxy.Instance.Value.GetType().GetField(name).SetValue(proxy.Instance.Value, value);
 
         private static object Field(DataComponentBase_ProxyBinding proxy, string name) =>
             proxy.Instance.Value.GetType().GetField(name).GetValue(proxy.Instance.Value);
-
-        private static GameObject Loaded(string identifier) => ObjectManager.Instance.Objects.Single(o => o.Identifier == identifier).gameObject;
 
         [Fact]
         public void LoadWithAssetsCompilesTheArchivesScriptOnceAndRunsItsComponent()

@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Daltavio.Processes;
+using Scripts.Processes;
 using Scripts.Serialization;
 using UnityEngine;
 using WorldBuilder.AssetManagment;
 using WorldBuilder.Core;
 using WorldBuilder.Core.Components;
+using WorldBuilder.Plugins;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -100,6 +102,20 @@ namespace WorldBuilder.Tests
 
             return gameObject;
         }
+
+        /// <summary>
+        /// Loads the location a save wrote into the export folder, and checks the load did not fail.
+        /// </summary>
+        protected static void LoadExport(IReferenceProvider provider, string export, string logicFileName, bool withAssets, LoadProcessHooks hooks = null)
+        {
+            string File(string name) => Path.Combine(export, name);
+            var load = new LoadLocationProcess(provider, hooks ?? new LoadProcessHooks(), File("LocationData.json"), File("Location.json"),
+                File("AssetExportList.json"), File("AssetArchive.zip"), File(logicFileName), withAssets);
+            Run(load);
+            Assert.False(load.HasFailed);
+        }
+
+        protected static GameObject Loaded(string identifier) => ObjectManager.Instance.Objects.Find(o => o.Identifier == identifier).gameObject;
 
         /// <summary>
         /// A step that runs an action, for hooks.
