@@ -40,16 +40,16 @@ namespace GLTFast
             {
                 foreach (var index in nodes.EnumerateArray())
                 {
-                    if (!CreateNode(index.GetInt32(), parent, 0)) return Task.FromResult(false);
+                    if (!CreateNode(index.GetInt32(), parent)) return Task.FromResult(false);
                 }
             }
             return Task.FromResult(true);
         }
 
-        private bool CreateNode(int index, Transform parent, int depth)
+        private bool CreateNode(int index, Transform parent)
         {
             var all = ArrayOf("nodes");
-            if (all == null || index < 0 || index >= all.Value.GetArrayLength() || depth > 1000) return false;
+            if (all == null || index < 0 || index >= all.Value.GetArrayLength()) return false;
             var node = all.Value[index];
             var name = node.ValueKind == JsonValueKind.Object && node.TryGetProperty("name", out var n)
                 && n.ValueKind == JsonValueKind.String ? n.GetString() : "Node-" + index;
@@ -60,7 +60,7 @@ namespace GLTFast
             {
                 foreach (var child in children.EnumerateArray())
                 {
-                    if (!CreateNode(child.GetInt32(), go.transform, depth + 1)) return false;
+                    if (!CreateNode(child.GetInt32(), go.transform)) return false;
                 }
             }
             return true;

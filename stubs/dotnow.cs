@@ -131,8 +131,7 @@ namespace dotnow
     [AttributeUsage(AttributeTargets.Class)]
     public class CLRProxyBindingAttribute : Attribute
     {
-        public CLRProxyBindingAttribute(Type baseType) => BaseType = baseType;
-        public Type BaseType { get; }
+        public CLRProxyBindingAttribute(Type baseType) { }
     }
 
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
@@ -153,18 +152,7 @@ namespace dotnow.Interop
         public CLRMethodDirectCallBindingAttribute(Type declaringType, string methodName, bool isStatic,
             Type[] genericArguments, Type[] parameterTypes)
         {
-            DeclaringType = declaringType;
-            MethodName = methodName;
-            IsStatic = isStatic;
-            GenericArguments = genericArguments;
-            ParameterTypes = parameterTypes;
         }
-
-        public Type DeclaringType { get; }
-        public string MethodName { get; }
-        public bool IsStatic { get; }
-        public Type[] GenericArguments { get; }
-        public Type[] ParameterTypes { get; }
     }
 }
 
