@@ -86,7 +86,7 @@ public static class Program
             Title = "Start",
             Outputs = new List<OutputFileEntry> { new OutputFileEntry { Identity = Guid.NewGuid(), Type = NodeFactory.VarType.Run } }
         });
-        File.WriteAllText(Path.Combine(work, location.LogicFileName), JsonConvert.SerializeObject(logic));
+        File.WriteAllText(location.LogicPath, JsonConvert.SerializeObject(logic));
 
         string export = Path.Combine(work, "Export");
         string package = Path.Combine(work, location.LocationExportFileName);

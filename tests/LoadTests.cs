@@ -53,7 +53,7 @@ namespace WorldBuilder.Tests
             m_Model = AddGltfAsset("Trunk", "Crown");
             AddObject("Tree", m_Model);
             AddObject("Rock", null, "Tree").AddComponent<RecordingComponent>().Value = 7;
-            File.WriteAllText(Path.Combine(TempFolder, "Forest.wbl"), "{}");
+            File.WriteAllText(location.LogicPath, "{}");
             m_Export = Path.Combine(TempFolder, "Export");
             Run(new SaveLocationProcess(new SaveProcessHooks(), location, m_Export, m_Provider, withAssets));
         }

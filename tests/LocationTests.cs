@@ -72,7 +72,7 @@ namespace WorldBuilder.Tests
             string model = AddGltfAsset("Trunk", "Crown");
             AddObject("Tree-1", model);
             AddObject("Tree-2", model, "Tree-1");
-            File.WriteAllText(Path.Combine(TempFolder, "Forest.wbl"), "{\"Comments\":[]}");
+            File.WriteAllText(location.LogicPath, "{\"Comments\":[]}");
             string export = Path.Combine(TempFolder, "Export");
             var seen = new List<string>();
             Func<Daltavio.Processes.Process> Hook(string name) => () => new ActionProcess(() =>
@@ -90,6 +90,7 @@ namespace WorldBuilder.Tests
                 "pre1:", "pre2:", "data:LocationData.json", "location:Location.json,LocationData.json",
                 "post:AssetArchive.zip,AssetExportList.json,Forest.wbl,Location.json,LocationData.json"
             }, seen);
+            Assert.Equal("{\"Comments\":[]}", File.ReadAllText(Path.Combine(export, "Forest.wbl")));
             var entities = JArray.Parse(File.ReadAllText(Path.Combine(export, "Location.json")));
             Assert.Equal(new[] { "Tree-1", "Tree-2" }, entities.Select(e => (string)e["EntityIdentifier"]));
             JToken[] components = entities[1]["DataComponents"].ToArray();

@@ -139,6 +139,7 @@ public class Blinker : NodeBase
         {
             SaveWheel(false);
 
+            Assert.False(File.Exists(Path.Combine(m_Export, "Track.wbl")));
             JToken saved = JArray.Parse(File.ReadAllText(Path.Combine(m_Export, "Location.json")))[0]["DataComponents"][1];
             Assert.Equal("Spinner", (string)saved["ScriptType"]);
             Assert.Equal((2.5f, "fast"), ((float)saved["Fields"]["Speed"], (string)saved["Fields"]["Label"]));

@@ -67,8 +67,6 @@ namespace Scripts.Processes
                 dependentProcess = serializeAssetArchiveProcess;
             }
             
-            // Unlike the other steps, this one reads from the project root rather than from the
-            // location folder.
             var saveLogicFileProcess = CreateSaveLogicFileProcess();
             Add(saveLogicFileProcess, dependentProcess);
             dependentProcess = saveLogicFileProcess;
@@ -107,7 +105,7 @@ namespace Scripts.Processes
         private Process CreateSaveLogicFileProcess()
         {
             var dependencyFile = Path.Combine(m_ExportFolderPath, m_Location.LocationData.LocationLogicFile);
-            return new SaveLogicFileProcess(Path.Combine(m_Location.ProjectPath, m_Location.LocationData.LocationLogicFile), dependencyFile);
+            return new SaveLogicFileProcess(Path.Combine(m_Location.LocationPath, m_Location.LocationData.LocationLogicFile), dependencyFile);
         }
 
 
