@@ -33,7 +33,28 @@ public static class Program
         var load = new LoadLocationFromZipProcess(new LoadProcessHooks(), url, Path.Combine(work, "Download", "location.wbz"),
             Path.Combine(work, "Extracted"), provider);
         bool ok = RunUntilFinished(load) && !load.HasFailed;
+        if (ok)
+        {
+            PrintLoaded(url);
+        }
+        else
+        {
+            Console.WriteLine($"The load of {url} failed");
+        }
 
+        if (Directory.Exists(work))
+        {
+            Directory.Delete(work, true);
+        }
+
+        return ok ? 0 : 1;
+    }
+
+    /// <summary>
+    /// Prints the loaded objects, skybox, sun, start point and whether the logic runs.
+    /// </summary>
+    private static void PrintLoaded(string url)
+    {
         Console.WriteLine($"Loaded {url}");
         foreach (ObjectIdentifierData objectData in ObjectManager.Instance.Objects)
         {
@@ -49,12 +70,6 @@ public static class Program
         Console.WriteLine($"  sun: colour ({light.color.r}, {light.color.g}, {light.color.b}), intensity {light.intensity}, angles ({sunAngles.x}, {sunAngles.y})");
         Console.WriteLine($"  start point: ({start.x}, {start.y}, {start.z})");
         Console.WriteLine($"  logic running: {UnityEngine.Object.FindAnyObjectByType<LogicRunner>()?.IsRunning == true}");
-        if (Directory.Exists(work))
-        {
-            Directory.Delete(work, true);
-        }
-
-        return ok ? 0 : 1;
     }
 
     /// <summary>

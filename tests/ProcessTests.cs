@@ -85,6 +85,7 @@ namespace WorldBuilder.Tests
             Run(container);
 
             Assert.True(broken.HasFailed);
+            Assert.True(container.HasFailed);
             Assert.Contains(Errors, e => e.Contains("step broke"));
             Assert.Equal(new[] { "start Broken", "start Independent", "end Independent" }, m_Events);
             Assert.True(dependent.IsFinished() && afterDependent.IsFinished());

@@ -7,7 +7,7 @@ namespace Daltavio.Processes
     /// <summary>
     /// Runs its steps as a chain: each step starts once its dependency has finished, and the
     /// container finishes when all have. A step whose dependency failed, or was skipped for that
-    /// reason, is never started.
+    /// reason, is never started. The container counts as failed when a step failed or was skipped.
     /// </summary>
     public class ContainerProcess : Process
     {
@@ -46,6 +46,7 @@ namespace Daltavio.Processes
                 ChangeProgress(m_Steps.Count == 0 ? 1f : m_Steps.Average(s => s.Step.IsFinished() ? 1f : s.Step.Progress));
                 if (m_Steps.All(s => s.Step.IsFinished()))
                 {
+                    HasFailed = m_Steps.Any(s => s.Step.HasFailed);
                     yield break;
                 }
 

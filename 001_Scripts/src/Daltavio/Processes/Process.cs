@@ -23,7 +23,7 @@ namespace Daltavio.Processes
 
         public bool IsStarted { get; private set; }
 
-        public bool HasFailed { get; private set; }
+        public bool HasFailed { get; protected set; }
 
         private bool m_IsFinished;
 
