@@ -45,6 +45,17 @@ namespace dotnow
         public CLRType Type { get; }
         public object Value { get; }
 
+        // In the interpreter the proxy is the script object's base object, so a component script's
+        // gameObject, transform and GetComponent are those of the object its proxy is on. The script
+        // is not added to that object's components, so its messages run only through the proxy.
+        public void BindProxy(Interop.ICLRProxy proxy)
+        {
+            if (Value is UnityEngine.Component script && proxy is UnityEngine.Component component)
+            {
+                script.Attach(component.gameObject);
+            }
+        }
+
         internal static object Unwrap(object target) => target is CLRInstance instance ? instance.Value : target;
     }
 

@@ -23,6 +23,7 @@ namespace WorldBuilder.Tests
     {
         private const string SPINNER = @"
 using System.Collections.Generic;
+using UnityEngine;
 using WorldBuilder.Core.Components;
 public class Spinner : DataComponentBase
 {
@@ -34,7 +35,7 @@ public class Spinner : DataComponentBase
     public override List<string> GetAssetReferences() => null;
     public override void AfterDeserialization() { Deserialized = true; }
     void Start() { Starts++; }
-    void Update() { Updates++; }
+    void Update() { Updates++; transform.position = new Vector3(Speed * Updates, 0, 0); }
 }";
 
         private const string BLINKER = @"
@@ -121,6 +122,8 @@ public class Blinker : NodeBase
             EngineHost.RunFrame();
             Assert.Equal(1, Field(spinner, "Starts"));
             Assert.True((int)Field(spinner, "Updates") >= 2);
+            Assert.Equal(2.5f * (int)Field(spinner, "Updates"), spinner.transform.position.x);
+            Assert.Empty(Errors);
         }
 
         [Fact]

@@ -100,6 +100,7 @@ namespace RuntimeScripting
             CLRInstance instance = CreateInstance(scriptType);
             var proxy = gameObject.AddComponent<DataComponentBase_ProxyBinding>();
             proxy.InitializeProxy(m_Domain, instance);
+            instance.BindProxy(proxy);
             m_Proxies[instance] = proxy;
             return instance;
         }
