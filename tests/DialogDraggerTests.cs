@@ -74,13 +74,17 @@ namespace WorldBuilder.Tests
         }
 
         [Fact]
-        public void MovesAfterLosingCaptureDoNotMoveTheDialog()
+        public void LosingCaptureStopsTheDragAndANewPressStartsAnother()
         {
             Press(130, 60);
             new VisualElement().CapturePointer(Pointer);
 
             Move(200, 90);
             AssertDialogAt(100, 50);
+
+            Press(110, 55);
+            Move(150, 75);
+            AssertDialogAt(140, 70);
         }
     }
 }

@@ -175,31 +175,45 @@ namespace WorldBuilder.Tests
         }
 
         [Fact]
-        public void PatchWithMissingInternalConnector_StopsPatchingItsSet()
+        public void PatchesWithNoOutsideConnectionAreSkippedAndTheRestOfTheSetIsLinked()
         {
-            Guid startOut = Id, groupIn = Id, innerIn = Id;
-            NodeFile file = GroupFile(Id, startOut, Id, groupIn, Id, innerIn, Id,
-                new GroupNode.Patch { InternalConnector = Id, ExternalConnector = startOut, GroupConnector = groupIn },
-                new GroupNode.Patch { InternalConnector = innerIn, ExternalConnector = startOut, GroupConnector = groupIn });
+            Guid startOut = Id, groupIn = Id, innerIn = Id, patches = Id, afterIn = Id;
+            NodeFile file = GroupFile(Id, startOut, Id, groupIn, Id, innerIn, patches);
+            Guid innerOut = file.NodeFileEntries[2].Outputs[0].Identity;
+            file.NodeFileEntries.Add(Entry(RecordingNode.Class, Id, new[] { In(afterIn) }));
+            file.StringList[patches] = JsonConvert.SerializeObject(new GroupNode.PatchSet
+            {
+                InwardsPatches = { new GroupNode.Patch { InternalConnector = innerIn, GroupConnector = Id }, new GroupNode.Patch { InternalConnector = innerIn, ExternalConnector = startOut, GroupConnector = groupIn } },
+                OutwardsPatches = { new GroupNode.Patch { InternalConnector = innerOut, GroupConnector = Id }, new GroupNode.Patch { InternalConnector = innerOut, ExternalConnector = afterIn, GroupConnector = Id } },
+            });
 
             NodeTree tree = LoadLocal(file).LocationNodeTree;
 
-            Assert.Equal(groupIn, tree.FindOutput(startOut).InputReference);
-            Assert.Equal(Guid.Empty, tree.FindInput(innerIn).OutputReference);
+            Assert.Equal(innerIn, tree.FindOutput(startOut).InputReference);
+            Assert.Equal(innerOut, tree.FindInput(afterIn).OutputReference);
         }
 
         [Fact]
-        public void DirectCallBinding_PutsFindInputResultInTheReceiverSlot()
+        public void DirectCallBindings_PassTheArgumentsAndPutTheResultInTheReceiverSlot()
         {
             Guid node = Id, input = Id;
-            NodeTree tree = LoadLocal(new NodeFile { NodeFileEntries = { Entry(RecordingNode.Class, node, new[] { In(input) }) } }).LocationNodeTree;
-            var stack = new[] { new StackData { refValue = tree.NodeList[node] }, new StackData { refValue = input } };
+            NodeTree tree = LoadLocal(new NodeFile { NodeFileEntries = { Entry(RecordingNode.Class, node, new[] { In(input) }, Out(Id)) } }).LocationNodeTree;
+            NodeBase target = tree.NodeList[node];
+            StackData[] Call(string binding, params object[] arguments)
+            {
+                StackData[] stack = arguments.Prepend(target).Select(a => new StackData { refValue = a }).ToArray();
+                typeof(NodeBase_DirectCallBindings).GetMethod(binding, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { stack, 0 });
+                return stack;
+            }
 
-            typeof(NodeBase_DirectCallBindings)
-                .GetMethod("WorldBuilder_Nodes_NodeBase_FindInput_Guid", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { stack, 0 });
+            Assert.Same(target.Inputs[0], Call("WorldBuilder_Nodes_NodeBase_FindInput_Guid", input)[0].refValue);
 
-            Assert.Same(tree.NodeList[node].Inputs[0], stack[0].refValue);
+            Call("WorldBuilder_Nodes_NodeBase_SetIsCustomNode_Bool", true);
+            Call("WorldBuilder_Nodes_NodeBase_AddInputs_ListOfEnumInt32_Bool_NodeFileEntry_ListOfString", null, true, null, null);
+            Call("WorldBuilder_Nodes_NodeBase_AddOutputs_ListOfEnumInt32_Bool_NodeFileEntry_ListOfString", null, true, null, null);
+            Assert.True(target.IsCustomNode);
+            Assert.Empty(target.Inputs);
+            Assert.Empty(target.Outputs);
         }
 
         /// <summary>

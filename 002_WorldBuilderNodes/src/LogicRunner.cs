@@ -224,17 +224,15 @@ namespace WorldBuilder.Nodes
                 var nodeRunnerInput = nodeTree.FindInput(patch.InternalConnector);
                 var nodeRunnerOutput = nodeTree.FindOutput(patch.ExternalConnector);
 
-                // return, not continue: a missing connector stops patching of every remaining
-                // patch in this set, outwards ones included.
                 if (nodeRunnerInput == null)
-                    return;
+                    continue;
 
                 //If external connector isn't inside, then find in all OutwardsPatches
                 if (nodeRunnerOutput == null)
                     nodeRunnerOutput = FindInAllOutwardsPatches(nodeTree, groupNodes, patch.ExternalConnector);
 
                 if (nodeRunnerOutput == null) 
-                    return;
+                    continue;
                 
                 //now that we have the real connector, find it's internal copy and set it to the right output
                 GroupNode outwardsGroupNode = nodeTree.FindNode(nodeRunnerOutput.OwnerGuid) as GroupNode;
@@ -261,17 +259,15 @@ namespace WorldBuilder.Nodes
                 var nodeRunnerOutput = nodeTree.FindOutput(patch.InternalConnector);
                 var nodeRunnerInput = nodeTree.FindInput(patch.ExternalConnector);
 
-                // A missing connector here also ends the whole method, skipping the outwards
-                // patches that follow.
                 if (nodeRunnerOutput == null)
-                    return;
+                    continue;
 
                 //If external connector isn't inside, then find in all InwardsPatches
                 if (nodeRunnerInput == null)
                     nodeRunnerInput = FindInAllInwardsPatches(nodeTree, groupNodes, patch.ExternalConnector);
 
                 if (nodeRunnerInput == null)
-                    return;
+                    continue;
                 
                 //now that we have the real connector, find it's internal copy and set it to the right input
                 GroupNode inwardsGroupNode = nodeTree.FindNode(nodeRunnerInput.OwnerGuid) as GroupNode;

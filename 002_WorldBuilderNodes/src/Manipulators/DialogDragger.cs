@@ -34,9 +34,9 @@ namespace Worldbuilder.Nodes.Manipulators
 
         protected void OnPointerDown(PointerDownEvent e)
         {
-            // A second press while a drag is active is swallowed so it cannot start a new drag or
-            // reach other handlers.
-            if (m_DraggingTitle)
+            // A second press while a drag still holds the capture is swallowed so it cannot start a
+            // new drag or reach other handlers.
+            if (m_DraggingTitle && target.HasPointerCapture(m_PointerId))
             {
                 e.StopImmediatePropagation();
                 return;
