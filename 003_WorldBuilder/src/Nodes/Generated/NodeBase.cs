@@ -41,7 +41,7 @@ namespace WorldBuilder.Nodes.Generated
         [CLRMethodDirectCallBinding(typeof(NodeBase), "SetIsCustomNode", false, new Type[] { }, new Type[] { typeof(bool) })]
         internal static void WorldBuilder_Nodes_NodeBase_SetIsCustomNode_Bool(StackData[] stack, int offset)
         {
-            ((NodeBase)stack[offset].refValue).SetIsCustomNode(false);
+            ((NodeBase)stack[offset].refValue).SetIsCustomNode((bool)stack[offset + 1].refValue);
         }
 
         [Preserve]
@@ -55,14 +55,14 @@ namespace WorldBuilder.Nodes.Generated
         [CLRMethodDirectCallBinding(typeof(NodeBase), "AddInputs", false, new Type[] { }, new Type[] { typeof(List<VarType>), typeof(bool), typeof(NodeFileEntry), typeof(List<string>) })]
         internal static void WorldBuilder_Nodes_NodeBase_AddInputs_ListOfEnumInt32_Bool_NodeFileEntry_ListOfString(StackData[] stack, int offset)
         {
-            ((NodeBase)stack[offset].refValue).AddInputs((List<VarType>)stack[offset + 1].refValue, false, (NodeFileEntry)stack[offset + 3].refValue, (List<string>)stack[offset + 4].refValue);
+            ((NodeBase)stack[offset].refValue).AddInputs((List<VarType>)stack[offset + 1].refValue, (bool)stack[offset + 2].refValue, (NodeFileEntry)stack[offset + 3].refValue, (List<string>)stack[offset + 4].refValue);
         }
 
         [Preserve]
         [CLRMethodDirectCallBinding(typeof(NodeBase), "AddOutputs", false, new Type[] { }, new Type[] { typeof(List<VarType>), typeof(bool), typeof(NodeFileEntry), typeof(List<string>) })]
         internal static void WorldBuilder_Nodes_NodeBase_AddOutputs_ListOfEnumInt32_Bool_NodeFileEntry_ListOfString(StackData[] stack, int offset)
         {
-            ((NodeBase)stack[offset].refValue).AddOutputs((List<VarType>)stack[offset + 1].refValue, false, (NodeFileEntry)stack[offset + 3].refValue, (List<string>)stack[offset + 4].refValue);
+            ((NodeBase)stack[offset].refValue).AddOutputs((List<VarType>)stack[offset + 1].refValue, (bool)stack[offset + 2].refValue, (NodeFileEntry)stack[offset + 3].refValue, (List<string>)stack[offset + 4].refValue);
         }
 
         [Preserve]

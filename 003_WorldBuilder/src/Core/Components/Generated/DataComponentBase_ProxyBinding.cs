@@ -121,6 +121,9 @@ namespace WorldBuilder.Core.Components.Generated {
         }
         
         public override System.Collections.Generic.List<string> GetAssetReferences() {
+            if ((this.instance == null)) {
+                return null;
+            }
             if ((this.clrTarget_GetAssetReferences01 == null)) {
                 this.clrTarget_GetAssetReferences01 = this.instance.Type.GetMethod("GetAssetReferences");
             }
