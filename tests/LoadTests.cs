@@ -151,10 +151,11 @@ namespace WorldBuilder.Tests
         }
 
         [Fact]
-        public void AnEntityWithAnUnknownAssetIsLoggedAndBecomesAnEmptyObject()
+        public void UnknownAssetsOfAnEntityAndTheSkyboxAreLoggedAndTheLoadGoesOn()
         {
             SaveForest(false);
             AddObject("Ghost", Guid.NewGuid().ToString());
+            LocationManager.CurrentLocation.LocationData.SkyboxAssetId = Guid.NewGuid().ToString();
             Run(new SaveLocationProcess(new SaveProcessHooks(), LocationManager.CurrentLocation, m_Export, m_Provider));
             Logs.Clear();
 

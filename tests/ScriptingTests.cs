@@ -152,6 +152,7 @@ public class Blinker : NodeBase
             Assert.Equal((2.5f, "fast", true), (Field(spinner, "Speed"), Field(spinner, "Label"), Field(spinner, "Deserialized")));
             EngineHost.RunFrame();
             Assert.Equal((0, 0), (Field(spinner, "Starts"), Field(spinner, "Updates")));
+            Assert.Null(new GameObject().AddComponent<DataComponentBase_ProxyBinding>().GetAssetReferences());
         }
 
         [Fact]

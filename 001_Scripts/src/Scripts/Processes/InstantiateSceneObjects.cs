@@ -74,7 +74,7 @@ namespace Scripts.Processes
                 else
                 {
                     Asset skybox = AssetDatabase.Instance.Search(Guid.Parse(locationData.SkyboxAssetId));
-                    if (!skybox.IsLoaded)
+                    if (skybox != null && !skybox.IsLoaded)
                     {
                         skybox.Load();
 
@@ -84,7 +84,8 @@ namespace Scripts.Processes
                         });
                     }
 
-                    RenderSettings.skybox = skybox.GetObject() as Material;
+                    if (skybox != null)
+                        RenderSettings.skybox = skybox.GetObject() as Material;
                 }
             }
 
@@ -262,24 +263,24 @@ namespace Scripts.Processes
                             
                             // Here we create the runtime type using the script type
                             DataComponentBase runtimeScript = m_ReferenceProvider.RuntimeScriptingManager.UnwrapRuntimeInstance(m_ReferenceProvider.RuntimeScriptingManager.AddRuntimeComponent(exportEntity.InstantiatedGameObject, proxyBinding.Instance.Type), typeof(DataComponentBase)) as DataComponentBase;
-                            runtimeScript.CopyFrom(dataComponent);
-
                             if (runtimeScript == null)
                             {
                                 continue;
                             }
+
+                            runtimeScript.CopyFrom(dataComponent);
                             
                             runtimeScript.AfterDeserialization();
                         }
                         else
                         {
                             DataComponentBase runtimeComponent = exportEntity.InstantiatedGameObject.AddComponent(dataComponentType) as DataComponentBase;
-                            runtimeComponent.CopyFrom(dataComponent);
-
                             if (runtimeComponent == null)
                             {
                                 continue;
                             }
+
+                            runtimeComponent.CopyFrom(dataComponent);
                             
                             runtimeComponent.AfterDeserialization();
                         }
