@@ -150,18 +150,20 @@ namespace WorldBuilder.Tests
             Assert.Equal("DefaultSkybox", RenderSettings.skybox.name);
         }
 
-        [Fact]
-        public void UnknownAssetsOfAnEntityAndTheSkyboxAreLoggedAndTheLoadGoesOn()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void UnknownAssetsOfAnEntityAndTheSkyboxDoNotStopTheLoad(bool withAssets)
         {
-            SaveForest(false);
+            SaveForest(withAssets);
             AddObject("Ghost", Guid.NewGuid().ToString());
             LocationManager.CurrentLocation.LocationData.SkyboxAssetId = Guid.NewGuid().ToString();
-            Run(new SaveLocationProcess(new SaveProcessHooks(), LocationManager.CurrentLocation, m_Export, m_Provider));
+            Run(new SaveLocationProcess(new SaveProcessHooks(), LocationManager.CurrentLocation, m_Export, m_Provider, withAssets));
             Logs.Clear();
 
-            LoadExport(false);
+            LoadExport(withAssets);
 
-            Assert.Contains(Errors, e => e.StartsWith("Couldn't find asset with id"));
+            Assert.Equal(!withAssets, Errors.Any(e => e.StartsWith("Couldn't find asset with id")));
             Assert.Equal(0, Loaded("Ghost").transform.childCount);
             Assert.Equal(3, ObjectManager.Instance.Objects.Count);
         }

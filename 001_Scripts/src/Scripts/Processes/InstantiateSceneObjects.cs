@@ -66,7 +66,7 @@ namespace Scripts.Processes
             {
                 if (m_UseShallowAssets)
                 {
-                    if (!string.IsNullOrEmpty(locationData.SkyboxAssetId))
+                    if (m_LoadAssetArchiveProcess.LoadedAssets.ContainsKey(locationData.SkyboxAssetId))
                     {
                         RenderSettings.skybox = m_LoadAssetArchiveProcess.LoadedAssets[locationData.SkyboxAssetId].Object as Material;
                     }
@@ -104,7 +104,9 @@ namespace Scripts.Processes
                         {
                             VisualObjectData visualObjectData = (VisualObjectData)dataComponent;
 
-                            ShallowAsset asset = m_LoadAssetArchiveProcess.LoadedAssets[visualObjectData.AssetGuid];
+                            if (!m_LoadAssetArchiveProcess.LoadedAssets.TryGetValue(visualObjectData.AssetGuid, out ShallowAsset asset))
+                                break;
+
                             GameObject loadGO = asset.Object as GameObject;
                             if (loadGO != null)
                             {
