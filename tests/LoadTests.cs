@@ -139,6 +139,21 @@ namespace WorldBuilder.Tests
         }
 
         [Fact]
+        public void AZipWhoseLocationFileCannotBeReadFailsTheLoad()
+        {
+            SaveForest(true);
+            File.WriteAllText(Path.Combine(m_Export, "Location.json"), "[");
+            string package = Path.Combine(TempFolder, "Forest.wbz");
+            Run(new PackageFilesProcess(m_Export, package));
+            var load = new LoadLocationFromZipProcess(new LoadProcessHooks(), new Uri(package).AbsoluteUri,
+                Path.Combine(TempFolder, "Download", "Forest.wbz"), Path.Combine(TempFolder, "Extracted"), m_Provider);
+
+            Run(load);
+
+            Assert.True(load.HasFailed);
+        }
+
+        [Fact]
         public void MissingFilesGiveWarningsAndEmptyDataAndTheLoadGoesOn()
         {
             m_Export = Path.Combine(TempFolder, "Nothing");

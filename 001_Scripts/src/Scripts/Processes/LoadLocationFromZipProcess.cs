@@ -130,6 +130,7 @@ namespace Scripts.Processes
                     yield return null;
                 }
 
+                HasFailed = loadLocationProcess.HasFailed;
                 ChangeProgress(1f);
             }
             
