@@ -106,8 +106,10 @@ namespace WorldBuilder.Tests
             Assert.Equal(new[] { "model.gltf" }, inner.Entries.Select(e => e.FullName));
         }
 
-        [Fact]
-        public void PackageFilesZipsTheFolderWithRelativePathsAndRemovesIt()
+        [Theory]
+        [InlineData("")]
+        [InlineData("/")]
+        public void PackageFilesZipsTheFolderWithRelativePathsAndRemovesIt(string separatorAtTheEnd)
         {
             string folder = Path.Combine(TempFolder, "Export");
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
@@ -115,7 +117,7 @@ namespace WorldBuilder.Tests
             File.WriteAllText(Path.Combine(folder, "sub", "b.txt"), "b");
             string zip = Path.Combine(TempFolder, "out", "Forest.wbz");
 
-            Run(new PackageFilesProcess(folder, zip));
+            Run(new PackageFilesProcess(folder + separatorAtTheEnd, zip));
 
             using var archive = ZipFile.OpenRead(zip);
             Assert.Equal(new[] { "a.txt", "sub/b.txt" }, archive.Entries.Select(e => e.FullName).OrderBy(n => n));

@@ -48,7 +48,7 @@ namespace Scripts.Processes
                 foreach (var filePath in files)
                 {
                     // Create a relative path for the zip entry
-                    string relativePath = filePath.Substring(m_SourceFolderPath.Length + 1);
+                    string relativePath = Path.GetRelativePath(m_SourceFolderPath, filePath);
 
                     // Add the file to the zip archive
                     archive.CreateEntryFromFile(filePath, relativePath);
