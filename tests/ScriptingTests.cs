@@ -29,6 +29,7 @@ public class Spinner : DataComponentBase
 {
     public float Speed = 1;
     public string Label;
+    public Vector3 Axis;
     public int Starts;
     public int Updates;
     public bool Deserialized;
@@ -93,6 +94,7 @@ public class Blinker : NodeBase
             var spinner = (DataComponentBase_ProxyBinding)Scripting.UnwrapRuntimeInstance(instance, typeof(DataComponentBase));
             SetField(spinner, "Speed", 2.5f);
             SetField(spinner, "Label", "fast");
+            SetField(spinner, "Axis", new Vector3(0, 1, 0));
             File.WriteAllText(Path.Combine(AssetDatabase.Instance.Search(Guid.Parse(m_Script)).FolderPath, "Spinner.cs"), sourceInArchive);
             m_Export = Path.Combine(TempFolder, "Export");
             Run(new SaveLocationProcess(new SaveProcessHooks(), location, m_Export, m_Provider, withAssets));
@@ -150,6 +152,7 @@ public class Blinker : NodeBase
 
             var spinner = Loaded("Wheel").GetComponent<DataComponentBase_ProxyBinding>();
             Assert.Equal((2.5f, "fast", true), (Field(spinner, "Speed"), Field(spinner, "Label"), Field(spinner, "Deserialized")));
+            Assert.Equal(new Vector3(0, 1, 0), Field(spinner, "Axis"));
             EngineHost.RunFrame();
             Assert.Equal((0, 0), (Field(spinner, "Starts"), Field(spinner, "Updates")));
             Assert.Null(new GameObject().AddComponent<DataComponentBase_ProxyBinding>().GetAssetReferences());

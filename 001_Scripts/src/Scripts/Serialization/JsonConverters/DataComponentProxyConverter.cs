@@ -40,7 +40,7 @@ namespace Scripts.Serialization.JsonConverters
             foreach (FieldInfo field in proxy.Instance.Type.GetFields(FIELD_FLAGS))
             {
                 object fieldValue = field.GetValue(proxy.Instance);
-                fields[field.Name] = fieldValue == null ? JValue.CreateNull() : JToken.FromObject(fieldValue, serializer);
+                fields[field.Name] = fieldValue == null ? JValue.CreateNull() : JToken.FromObject(fieldValue);
             }
 
             new JObject
@@ -81,7 +81,7 @@ namespace Scripts.Serialization.JsonConverters
             {
                 if (fields.TryGetValue(field.Name, out JToken fieldValue))
                 {
-                    field.SetValue(proxy.Instance, fieldValue.ToObject(field.FieldType, serializer));
+                    field.SetValue(proxy.Instance, fieldValue.ToObject(field.FieldType));
                 }
             }
 
