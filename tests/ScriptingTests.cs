@@ -48,7 +48,9 @@ public class Blinker : NodeBase
     public Blinker(NodeTree tree, Guid guid) : base(tree, guid) { }
     public override Guid NodeClassGuid => new Guid(""6b1f7a52-0d4e-4c1b-9a3e-2f5c8d7e9a10"");
     public override string NodeClassName => ""Blinker"";
+    public string Extra;
     protected override void MakeIO(NodeFileEntry entry) { }
+    public override void SetExtraData(string extraData) { Extra = extraData; }
 }";
 
         private readonly DeserializationReferenceProvider m_Provider;
@@ -167,9 +169,10 @@ public class Blinker : NodeBase
                 Identity = Guid.NewGuid(),
                 ClassGuid = new Guid("6b1f7a52-0d4e-4c1b-9a3e-2f5c8d7e9a10"),
                 Inputs = { new InputFileEntry { Identity = Guid.NewGuid(), Type = NodeFactory.VarType.Run } },
-                Outputs = { new OutputFileEntry { Identity = Guid.NewGuid(), Type = NodeFactory.VarType.Int } }
+                Outputs = { new OutputFileEntry { Identity = Guid.NewGuid(), Type = NodeFactory.VarType.Int } },
+                ExtraDataStringId = Guid.NewGuid()
             };
-            var nodeFile = new NodeFile();
+            var nodeFile = new NodeFile { StringList = new Dictionary<Guid, string> { [entry.ExtraDataStringId] = "blink twice" } };
             nodeFile.NodeFileEntries.Add(entry);
             string path = Path.Combine(TempFolder, "Track.wbl");
             File.WriteAllText(path, JsonConvert.SerializeObject(nodeFile));
@@ -180,6 +183,7 @@ public class Blinker : NodeBase
             var node = Assert.IsType<NodeBase_ProxyBinding>(tree.NodeList[entry.Identity]);
             Assert.Equal("Blinker", node.Instance.Type.Name);
             Assert.Equal((entry.ClassGuid, "Blinker", asset), (node.NodeClassGuid, node.NodeClassName, node.OriginAsset));
+            Assert.Equal("blink twice", node.Instance.Value.GetType().GetField("Extra").GetValue(node.Instance.Value));
             Assert.Equal(entry.Inputs[0].Identity, node.Inputs.Single().InputGuid);
             Assert.Equal((entry.Outputs[0].Identity, NodeFactory.VarType.Int), (node.Outputs.Single().OutputGuid, node.Outputs.Single().Type));
             Assert.True(node.Validate());

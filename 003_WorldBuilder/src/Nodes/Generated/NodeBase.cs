@@ -269,5 +269,19 @@ namespace WorldBuilder.Nodes.Generated
             }
             clrTarget_DestroyNode21.Invoke(instance, new object[0]);
         }
+
+        public override void SetExtraData(string extraData)
+        {
+            if (clrTarget_SetExtraData61 == null)
+            {
+                clrTarget_SetExtraData61 = instance.Type.GetMethod("SetExtraData");
+            }
+            if (clrTarget_SetExtraData61 == null)
+            {
+                base.SetExtraData(extraData);
+                return;
+            }
+            clrTarget_SetExtraData61.Invoke(instance, new object[] { extraData });
+        }
     }
 }
