@@ -33,8 +33,10 @@ public class Spinner : DataComponentBase
     public int Starts;
     public int Updates;
     public bool Deserialized;
+    public static int Awakes;
     public override List<string> GetAssetReferences() => null;
     public override void AfterDeserialization() { Deserialized = true; }
+    void Awake() { Awakes++; }
     void Start() { Starts++; }
     void Update() { Updates++; transform.position = new Vector3(Speed * Updates, 0, 0); }
 }";
@@ -124,7 +126,7 @@ public class Blinker : NodeBase
             Assert.Equal((2.5f, "fast", true), (Field(spinner, "Speed"), Field(spinner, "Label"), Field(spinner, "Deserialized")));
             EngineHost.RunFrame();
             EngineHost.RunFrame();
-            Assert.Equal(1, Field(spinner, "Starts"));
+            Assert.Equal((1, 1), (Field(spinner, "Awakes"), Field(spinner, "Starts")));
             Assert.True((int)Field(spinner, "Updates") >= 2);
             Assert.Equal(2.5f * (int)Field(spinner, "Updates"), spinner.transform.position.x);
             Assert.Empty(Errors);

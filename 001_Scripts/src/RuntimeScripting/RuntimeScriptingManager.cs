@@ -101,6 +101,11 @@ namespace RuntimeScripting
             var proxy = gameObject.AddComponent<DataComponentBase_ProxyBinding>();
             proxy.InitializeProxy(m_Domain, instance);
             instance.BindProxy(proxy);
+            // Awake ran inside AddComponent, before the proxy had its instance.
+            if (gameObject.activeInHierarchy)
+            {
+                proxy.Awake();
+            }
             m_Proxies[instance] = proxy;
             return instance;
         }
